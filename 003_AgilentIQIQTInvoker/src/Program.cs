@@ -25,7 +25,7 @@ namespace Agilent.IQ.IQTInvoker
         [STAThread]
         static void Main(string[] args)
         {
-            WindowsPrincipal pricipal = new WindowsPrincipal(WindowsIdentity.GetCurrent(TokenAccessLevels.MaximumAllowed));
+            WindowsPrincipal pricipal = new WindowsPrincipal(WindowsIdentity.GetCurrent());
             bool hasAdministratorRight = pricipal.IsInRole(WindowsBuiltInRole.Administrator);
 
             if (!hasAdministratorRight)

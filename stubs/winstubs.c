@@ -1,0 +1,1 @@
+int winstubs_placeholder;
