@@ -23,7 +23,7 @@ namespace Agilent.IQ.Tests
         /// </summary>
         public static void Reset()
         {
-            foreach (string folder in new[] { "IQProducts", "IQConfigFiles", "OldIQProducts", "data" })
+            foreach (string folder in new[] { "IQProducts", "IQConfigFiles", "OldIQProducts" })
             {
                 string full = System.IO.Path.Combine(Path, folder);
                 if (Directory.Exists(full))
