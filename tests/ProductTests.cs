@@ -45,13 +45,13 @@ namespace Agilent.IQ.Tests
             Assert.Equal(Path.Combine(TestRoot.Path, "IQProducts", "OLD", "Reports"), oldProduct.ReportFolder);
             // An old product reads its reference files when it is qualified.
             var oldReferences = ProductHelper.GetReferenceFiles(Path.Combine(TestRoot.Path, "IQConfigFiles", "config_OLD.ini"), true);
-            Assert.Equal(new[] { ReferenceFileType.Base, ReferenceFileType.MandatoryPatch }, oldReferences.Select(r => r.FileType));
+            Assert.Equal(new[] { ReferenceFileType.Base, ReferenceFileType.MandatoryPatch }, oldReferences.Select(r => r.FileType).ToArray());
             Assert.Equal(Path.Combine(TestRoot.Path, "IQConfigFiles", "OLD_Patch1.xml"), oldReferences[1].FileName);
 
             Product newProduct = Product.NewInstance("NEW");
             Assert.Equal("NEW", newProduct.Name);
             Assert.Equal(Path.Combine(TestRoot.Path, "IQProducts", "NEW", "Reports"), newProduct.ReportFolder);
-            Assert.Equal(new[] { ReferenceFileType.AddOn, ReferenceFileType.Base }, newProduct.ReferenceFiles.Select(r => r.FileType));
+            Assert.Equal(new[] { ReferenceFileType.AddOn, ReferenceFileType.Base }, newProduct.ReferenceFiles.Select(r => r.FileType).ToArray());
             Assert.Equal("ID-AddOn", newProduct.ReferenceFiles[0].Id);
             Assert.Equal("New add-on", newProduct.ReferenceFiles[0].Description);
         }
