@@ -171,7 +171,7 @@ namespace Agilent.IQ.IQTInvoker
                 }
                 else
                 {
-                    this.Controls.Remove(_pdfLink);    
+                    this.tableLayoutPanel1.Controls.Remove(_pdfLink);    
                 }
             }
         }
@@ -211,7 +211,7 @@ namespace Agilent.IQ.IQTInvoker
                 // Silent mode shows no dialogs, so a missing report is ignored.
                 if (!_silentMode)
                 {
-                    MessageBox.Show(_product.Name + ": " + Resources.FileDoesNotExist, Resources.IQT,
+                    MessageBox.Show(_product.Name + ": " + string.Format(Resources.FileDoesNotExist, path), Resources.IQT,
                                     MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }
             }
