@@ -184,7 +184,15 @@ namespace Agilent.IQ.IQTInvoker
             if (QualificationCompleted != null)
             {
                 // The sender passed on is the product, not this control.
-                QualificationCompleted(this.product, e);
+                try
+                {
+                    QualificationCompleted(this.product, e);
+                }
+                catch (Exception ex)
+                {
+                    // Mono drops an exception thrown in a posted callback; hand it to the application as .NET does.
+                    Application.OnThreadException(ex);
+                }
             }
         }
 
