@@ -103,7 +103,7 @@ namespace Agilent.IQ.IQT
             int done = 0;
             for (int i = 0; i < groups.Count; i++)
             {
-                string message = string.IsNullOrEmpty(groups[i].Description) ? Path.GetFileName(groups[i].FileName) : groups[i].Description;
+                string message = GroupName(groups[i]);
                 foreach (FileCheck check in checks[i])
                 {
                     if (worker.CancellationPending)
@@ -150,7 +150,7 @@ namespace Agilent.IQ.IQT
                 DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), Encode(Environment.MachineName), Encode(Environment.UserName), status);
             for (int i = 0; i < groups.Count; i++)
             {
-                html.AppendFormat("<h2>{0} {1}: {2}</h2>", groups[i].FileType, Encode(groups[i].Id), Encode(groups[i].Description ?? Path.GetFileName(groups[i].FileName)));
+                html.AppendFormat("<h2>{0} {1}: {2}</h2>", groups[i].FileType, Encode(groups[i].Id), Encode(GroupName(groups[i])));
                 html.Append("<table border=\"1\"><tr><th>File</th><th>Expected checksum</th><th>Found checksum</th><th>Result</th></tr>");
                 foreach (FileCheck check in checks[i])
                 {
@@ -164,6 +164,14 @@ namespace Agilent.IQ.IQT
             }
             html.Append("</body></html>");
             File.WriteAllText(product.ReportLocation, html.ToString(), Encoding.UTF8);
+        }
+
+        /// <summary>
+        /// The description of a test group, or its file name when it has none.
+        /// </summary>
+        private static string GroupName(ReferenceFile group)
+        {
+            return string.IsNullOrEmpty(group.Description) ? Path.GetFileName(group.FileName) : group.Description;
         }
 
         private static string Encode(string text)
