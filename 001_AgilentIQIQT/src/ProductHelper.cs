@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Xml;
 using Agilent.IQ.IQTHelper;
 using Agilent.IQ.IQT.Properties;
@@ -89,12 +90,11 @@ namespace Agilent.IQ.IQT
 
         /// <summary>
         /// Returns every installed product: those of IQConfigFiles\config_*.ini first, then the product folders of
-        /// IQProducts that no config file names.
+        /// IQProducts; Product.NewInstance lets a config file take precedence over a folder with the same name.
         /// </summary>
         public static Product[] GetInstalledProducts()
         {
-            List<Product> products = new List<Product>();
-            List<string> configProducts = new List<string>();
+            List<string> names = new List<string>();
             string configFolder = Path.Combine(AppBasePath, "IQConfigFiles");
             string productsFolder = Path.Combine(AppBasePath, "IQProducts");
 
@@ -102,36 +102,25 @@ namespace Agilent.IQ.IQT
             {
                 string[] configFiles = Directory.GetFiles(configFolder, "config_*.ini");
                 Array.Sort(configFiles, StringComparer.OrdinalIgnoreCase);
-                foreach (string configFile in configFiles)
-                {
-                    try
-                    {
-                        products.Add(Product.NewInstanceFromConfig(configFile));
-                        configProducts.Add(GetFolderNameBasedOnConfig(configFile).ToUpperInvariant());
-                    }
-                    catch (ProductNotFoundException)
-                    {
-                    }
-                }
+                names.AddRange(configFiles.Select(GetFolderNameBasedOnConfig));
             }
 
             if (Directory.Exists(productsFolder))
             {
                 string[] productFolders = Directory.GetDirectories(productsFolder);
                 Array.Sort(productFolders, StringComparer.OrdinalIgnoreCase);
-                foreach (string productFolder in productFolders)
+                names.AddRange(productFolders.Select(Path.GetFileName));
+            }
+
+            List<Product> products = new List<Product>();
+            foreach (string name in names.Distinct(StringComparer.OrdinalIgnoreCase))
+            {
+                try
                 {
-                    // A config file takes precedence over a product folder with the same name.
-                    if (!configProducts.Contains(Path.GetFileName(productFolder).ToUpperInvariant()))
-                    {
-                        try
-                        {
-                            products.Add(Product.NewInstanceFromFolder(productFolder));
-                        }
-                        catch (ProductNotFoundException)
-                        {
-                        }
-                    }
+                    products.Add(Product.NewInstance(name));
+                }
+                catch (ProductNotFoundException)
+                {
                 }
             }
 
