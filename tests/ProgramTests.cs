@@ -113,6 +113,11 @@ namespace Agilent.IQ.Tests
             Assert.True(File.Exists(Path.Combine(backup, "OLD", "base.xml")));
             Assert.Equal(new[] { Path.Combine(second, "IQProducts", "NEW") }, Directory.GetDirectories(Path.Combine(second, "IQProducts")));
             Assert.True(File.Exists(Path.Combine(installed, "IQProducts", "NEW", "base.xml")));
+
+            // An installed location with no products to copy leaves the products in place.
+            Register(MakeRoot("empty"));
+            Run(second, "-p:UNKNOWN -silent");
+            Assert.Equal(new[] { Path.Combine(second, "IQProducts", "NEW") }, Directory.GetDirectories(Path.Combine(second, "IQProducts")));
         }
 
         [Fact]

@@ -94,6 +94,30 @@ namespace Agilent.IQ.Tests
         }
 
         [Fact]
+        public void DisposedQualificationRowTakesNoEventsOfItsRun()
+        {
+            TestRoot.Write("IQProducts/data/big.bin", new string('x', 4000000));
+            TestRoot.WriteReference("IQProducts/Delta/base.xml", "Base", "Delta base", "IQProducts/data/big.bin", "0", "IQProducts/data/big.bin", "0");
+            Product product = Product.NewInstance("Delta");
+            OnSta(() =>
+            {
+                new ProductQualification(product, false).Dispose();
+                // With nobody to tell, the run's completion leaves the working report where it is.
+                string report = product.ReportLocation;
+                DateTime end = DateTime.Now.AddMinutes(1);
+                while (!(File.Exists(report) && new FileInfo(report).Length > 0) && DateTime.Now < end)
+                {
+                    Application.DoEvents();
+                    Thread.Sleep(20);
+                }
+                Thread.Sleep(1000);
+                Application.DoEvents();
+                Assert.Equal(report, product.ReportLocation);
+                Assert.False(Directory.Exists(product.ReportFolder));
+            });
+        }
+
+        [Fact]
         public void QualifiedRowShowsPdfLinkOnlyWhenThereIsAPdf()
         {
             Product product = WriteProduct("Gamma");

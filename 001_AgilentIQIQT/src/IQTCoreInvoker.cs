@@ -25,6 +25,11 @@ namespace Agilent.IQ.IQT
         private BackgroundWorker worker;
 
         /// <summary>
+        /// The report of this run: the product's ReportLocation when the run started.
+        /// </summary>
+        private string reportLocation;
+
+        /// <summary>
         /// Fires after each checked file, and once with "ID007" when the report is written.
         /// </summary>
         public event ProgressChangedEventHandler ProgressChangedEvent;
@@ -48,7 +53,8 @@ namespace Agilent.IQ.IQT
         /// </summary>
         public void QualifyProductAsync()
         {
-            File.WriteAllText(product.ReportLocation, string.Empty);
+            reportLocation = product.ReportLocation;
+            File.WriteAllText(reportLocation, string.Empty);
             worker = new BackgroundWorker();
             worker.WorkerReportsProgress = true;
             worker.WorkerSupportsCancellation = true;
@@ -139,7 +145,7 @@ namespace Agilent.IQ.IQT
         }
 
         /// <summary>
-        /// Writes the HTML report to the product's ReportLocation.
+        /// Writes the HTML report to the run's report location.
         /// </summary>
         private void WriteReport(List<ReferenceFile> groups, List<List<FileCheck>> checks, QualificationStatus status)
         {
@@ -163,7 +169,7 @@ namespace Agilent.IQ.IQT
                 html.Append("</table>");
             }
             html.Append("</body></html>");
-            File.WriteAllText(product.ReportLocation, html.ToString(), Encoding.UTF8);
+            File.WriteAllText(reportLocation, html.ToString(), Encoding.UTF8);
         }
 
         /// <summary>

@@ -321,9 +321,14 @@ namespace Agilent.IQ.IQT
             // in UTC. Two runs of the same product in the same second therefore share one path.
             reportName = Path.Combine(ProductHelper.AppBasePath, pName + "_" + datetime + ".html");
             
+            // A new invoker is made for each run. The previous invoker's handlers are detached,
+            // so a late event of an earlier run does not reach this one.
+            if (qualObject != null)
+            {
+                qualObject.ProgressChangedEvent -= new ProgressChangedEventHandler(qualObject_ProgressChangedEvent);
+                qualObject.IQTQualificationCompletedEvent -= new EventHandler<IQTQualificationCompletedEventArgs>(qualObject_IQTQualificationCompleted);
+            }
             qualObject = null;
-            // A new invoker is made for each run. The previous invoker's handlers are not
-            // detached.
             qualObject = new IQTCoreInvoker(this, showOkFiles);
             qualObject.ProgressChangedEvent += new ProgressChangedEventHandler(qualObject_ProgressChangedEvent);           
             qualObject.IQTQualificationCompletedEvent += new EventHandler<IQTQualificationCompletedEventArgs>(qualObject_IQTQualificationCompleted);
@@ -387,8 +392,7 @@ namespace Agilent.IQ.IQT
 
                     // Move the report to the new location with datetime stamp 
                     FileInfo finfo = new FileInfo(reportName);
-                    // An empty report is deleted instead of moved. reportName still points to
-                    // destFile afterwards, so ReportLocation can name a file that does not exist.
+                    // An empty report is deleted instead of moved.
                     if (finfo.Length == 0)
                     {
                         // User possibly aborted qualification before report file was created which causes report file size to be zero.  Let us delete it and continue
@@ -399,15 +403,19 @@ namespace Agilent.IQ.IQT
                         File.Move(reportName, destFile);
                     }
                 }
-                // Set the report name to folder name
-                reportName = destFile;
+                // Set the report name to folder name, or to null when no report was moved there
+                reportName = File.Exists(destFile) ? destFile : null;
                 
 
                 // The PDF sits beside the moved HTML file, with the same name and a .pdf
-                // extension.
-                PdfReportName = Path.ChangeExtension(destFile, ".pdf");
+                // extension. Without an HTML report there is no PDF.
+                PdfReportName = null;
+                if (reportName != null)
+                {
+                    PdfReportName = Path.ChangeExtension(destFile, ".pdf");
 
-                ConvertHtmlToPdf();                   
+                    ConvertHtmlToPdf();
+                }
                 
                 // Cancellation takes priority over any status reported by the run. A NONE status
                 // leaves the result as CompletionStatus.None.
@@ -454,11 +462,15 @@ namespace Agilent.IQ.IQT
 
                 using (Process p = Process.Start(info))
                 {
-                    // The wait is 15000 ms. If it times out, the PDF name is cleared, but the
-                    // converter process is left running.
+                    // The converter's output is read and dropped, so full pipes cannot block it.
+                    p.BeginOutputReadLine();
+                    p.BeginErrorReadLine();
+                    // The wait is 15000 ms. If it times out, the PDF name is cleared and the
+                    // converter process is killed.
                     if (false == p.WaitForExit(15000)) // aprox 15seconds
                     {
                         this.PdfReportName = null;
+                        p.Kill();
                     }
                 }
             }

@@ -40,10 +40,9 @@ namespace Agilent.IQ.IQTHelper
             try
             {
                 StringBuilder sb = new StringBuilder(512);
-                // The buffer is allocated with 512 characters, but only 128 are reported to the
-                // API, so longer values are truncated. A missing key or section yields the default
-                // "NotInstalled".
-                GetPrivateProfileString(sectionName, name, "NotInstalled", sb, 128, iniFilePath);
+                // The API is told the whole 512 character buffer. A missing key or section yields
+                // the default "NotInstalled".
+                GetPrivateProfileString(sectionName, name, "NotInstalled", sb, (uint)sb.Capacity, iniFilePath);
                 return sb.ToString();
             }
             catch (Exception ex)

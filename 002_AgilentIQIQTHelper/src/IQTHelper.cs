@@ -228,7 +228,7 @@ namespace Agilent.IQ.IQTHelper
             {
                 Trace.WriteLine("In CalculateChecksum()");
                 // The CRC starts at 0 and each byte is folded in by CalcCRC, so an empty stream
-                // yields "0".
+                // yields "0000".
                 UInt32 crcValue = 0; // init start value to 0
                 byte[] buffer = new byte[256];
                 long index = 0;
@@ -247,11 +247,10 @@ namespace Agilent.IQ.IQTHelper
                // now turn the checksum into a string
                string checksum = System.Convert.ToString(crcValue, 16);
 
-               // Hex output is padded only from three digits to four; values below 0x100 stay
-               // shorter, e.g. 0x2F gives "2F".
-               if (checksum.Length == 3)
+               // Hex output is padded to four digits, e.g. 0x2F gives "002F".
+               if (checksum.Length < 4)
                {
-                  checksum = checksum.Insert(0, "0");
+                  checksum = checksum.PadLeft(4, '0');
                }
 
                return checksum.ToUpper();

@@ -56,6 +56,16 @@ namespace Agilent.IQ.IQTInvoker
             {
                 components.Dispose();
             }
+            if (disposing)
+            {
+                this.toolTip.Dispose();
+            }
+            // A disposed control no longer receives the product's events.
+            if (disposing && this.product != null)
+            {
+                this.product.QualificationProgressChanged -= new EventHandler<IQProgressEventArgs>(product_QualificationProgressChanged);
+                this.product.QualificationCompleted -= new EventHandler<IQCompeletionEventArgs>(product_QualificationCompleted);
+            }
             base.Dispose(disposing);
         }
 

@@ -418,6 +418,7 @@ namespace Agilent.IQ.IQTInvoker
             {
                 List<Control> toRebase = new List<Control>();
                 int indexToRebaseFrom = flowLayoutPanel1.Controls.IndexOfKey(cToAdd.Name);
+                Control replacedPanel = flowLayoutPanel1.Controls[indexToRebaseFrom];
                 toRebase.Add(newPanel);
                 for (int i = indexToRebaseFrom + 1; i < flowLayoutPanel1.Controls.Count; i++)
                 {
@@ -431,6 +432,7 @@ namespace Agilent.IQ.IQTInvoker
                 {
                     flowLayoutPanel1.Controls.Add(contol);
                 }
+                replacedPanel.Dispose();
             }
         }
 

@@ -37,6 +37,10 @@ namespace Agilent.IQ.IQTInvoker
             {
                 components.Dispose();
             }
+            if (disposing)
+            {
+                _toolTip.Dispose();
+            }
             base.Dispose(disposing);
         }
 

@@ -76,6 +76,10 @@ namespace Agilent.IQ.IQTInvoker
             {
                 components.Dispose();
             }
+            if (disposing)
+            {
+                this.toolTip.Dispose();
+            }
             base.Dispose(disposing);
         }
 

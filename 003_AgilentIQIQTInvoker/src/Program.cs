@@ -77,10 +77,29 @@ namespace Agilent.IQ.IQTInvoker
                     }
 
                     // Backup existing product in IQT installation folder and replace products in invoker with products from installation folder                  
-                    if (!string.Equals(Path.GetFullPath(Path.Combine(iqtFolder, "bin")), currentFolder, StringComparison.InvariantCultureIgnoreCase))
+                    if (!string.Equals(Path.GetFullPath(Path.Combine(iqtFolder, "bin")), currentFolder, StringComparison.InvariantCultureIgnoreCase)
+                        && Directory.Exists(Path.Combine(iqtFolder, "IQProducts")))
                     {
-                        BackupExistingIqProducts(Path.GetFullPath(Path.Combine(currentFolder, @"..\IQProducts")));
-                        CopyInstalledIqProducts(Path.Combine(iqtFolder, "IQProducts"), Path.Combine(currentFolder, @"..\IQProducts"));
+                        string iqProducts = Path.GetFullPath(Path.Combine(currentFolder, @"..\IQProducts"));
+                        string backupFolder = BackupExistingIqProducts(iqProducts);
+                        try
+                        {
+                            CopyInstalledIqProducts(Path.Combine(iqtFolder, "IQProducts"), Path.Combine(currentFolder, @"..\IQProducts"));
+                        }
+                        catch
+                        {
+                            // A failed copy puts the backed up products back in place of the partial copies.
+                            MarkAsEditable(new DirectoryInfo(iqProducts));
+                            foreach (string productFolder in Directory.GetDirectories(iqProducts))
+                            {
+                                Directory.Delete(productFolder, true);
+                            }
+                            foreach (string productFolder in Directory.GetDirectories(backupFolder))
+                            {
+                                Directory.Move(productFolder, Path.Combine(iqProducts, Path.GetFileName(productFolder)));
+                            }
+                            throw;
+                        }
                     }
                 }
                 catch { }
@@ -94,15 +113,15 @@ namespace Agilent.IQ.IQTInvoker
                     bool showProdsToQual = false;
                     int i = 0;
 
-                    // Unanchored, so IsMatch finds these options anywhere in an argument. Only
-                    // exact -ok, -qt and -silent set those flags.
-                    Regex argRegEx = new Regex(@"(-p:)|(-ok)|(-qt)|(-silent)", RegexOptions.Compiled);
+                    // Matches an argument starting with -p: or one that is exactly -ok, -qt or
+                    // -silent, in any case.
+                    Regex argRegEx = new Regex(@"^((-p:)|(-ok$)|(-qt$)|(-silent$))", RegexOptions.Compiled | RegexOptions.IgnoreCase);
                     StringBuilder prods = new StringBuilder();
 
                     for (i = 0; i < args.Length; i++)
                     {
-                        string arg = args[i];
-                        if (argRegEx.IsMatch(arg.Trim()))
+                        string arg = args[i].Trim();
+                        if (argRegEx.IsMatch(arg))
                         {
                             if (arg.Equals("-ok", StringComparison.InvariantCultureIgnoreCase))
                             {
@@ -264,7 +283,8 @@ namespace Agilent.IQ.IQTInvoker
         /// Take back of all exists IQ Product files
         /// </summary>
         /// <param name="iqProducts">Path of installed IQ Products</param>
-        private static void BackupExistingIqProducts(string iqProducts)
+        /// <returns>Path of the backup folder</returns>
+        private static string BackupExistingIqProducts(string iqProducts)
         {
             DirectoryInfo installedProducts = new DirectoryInfo(iqProducts);
 
@@ -288,6 +308,7 @@ namespace Agilent.IQ.IQTInvoker
                 // Move products to backup
                 Directory.Move(productFolder, destFolder);
             }
+            return subDirectory;
         }
 
         private static void MarkAsEditable(DirectoryInfo dirInfo)
