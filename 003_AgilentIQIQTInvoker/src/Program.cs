@@ -84,7 +84,7 @@ namespace Agilent.IQ.IQTInvoker
                         string backupFolder = BackupExistingIqProducts(iqProducts);
                         try
                         {
-                            CopyInstalledIqProducts(Path.Combine(iqtFolder, "IQProducts"), Path.Combine(currentFolder, @"..\IQProducts"));
+                            CopyInstalledIqProducts(Path.Combine(iqtFolder, "IQProducts"), iqProducts);
                         }
                         catch
                         {
