@@ -59,12 +59,12 @@ namespace Agilent.IQ.IQTInvoker
             if (disposing)
             {
                 this.toolTip.Dispose();
-            }
-            // A disposed control no longer receives the product's events.
-            if (disposing && this.product != null)
-            {
-                this.product.QualificationProgressChanged -= new EventHandler<IQProgressEventArgs>(product_QualificationProgressChanged);
-                this.product.QualificationCompleted -= new EventHandler<IQCompeletionEventArgs>(product_QualificationCompleted);
+                // A disposed control no longer receives the product's events.
+                if (this.product != null)
+                {
+                    this.product.QualificationProgressChanged -= new EventHandler<IQProgressEventArgs>(product_QualificationProgressChanged);
+                    this.product.QualificationCompleted -= new EventHandler<IQCompeletionEventArgs>(product_QualificationCompleted);
+                }
             }
             base.Dispose(disposing);
         }
