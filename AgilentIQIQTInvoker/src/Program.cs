@@ -25,8 +25,8 @@ namespace Agilent.IQ.IQTInvoker
         [STAThread]
         static void Main(string[] args)
         {
-            WindowsPrincipal pricipal = new WindowsPrincipal(WindowsIdentity.GetCurrent());
-            bool hasAdministratorRight = pricipal.IsInRole(WindowsBuiltInRole.Administrator);
+            WindowsPrincipal principal = new WindowsPrincipal(WindowsIdentity.GetCurrent());
+            bool hasAdministratorRight = principal.IsInRole(WindowsBuiltInRole.Administrator);
 
             if (!hasAdministratorRight)
             {
@@ -110,13 +110,13 @@ namespace Agilent.IQ.IQTInvoker
                 if (args != null && args.Length >= 1)
                 {
                     bool showOkFiles = false;
-                    bool showProdsToQual = false;
+                    bool exitApplication = false;
                     int i = 0;
 
                     // Matches an argument starting with -p: or one that is exactly -ok, -qt or
                     // -silent, in any case.
                     Regex argRegEx = new Regex(@"^((-p:)|(-ok$)|(-qt$)|(-silent$))", RegexOptions.Compiled | RegexOptions.IgnoreCase);
-                    StringBuilder prods = new StringBuilder();
+                    StringBuilder productName = new StringBuilder();
 
                     for (i = 0; i < args.Length; i++)
                     {
@@ -129,27 +129,27 @@ namespace Agilent.IQ.IQTInvoker
                             }
                             else if (arg.Equals("-qt", StringComparison.InvariantCultureIgnoreCase))
                             {
-                                showProdsToQual = true;
+                                exitApplication = true;
                             }
                             else if (arg.Equals("-silent", StringComparison.InvariantCultureIgnoreCase))
                             {
                                 runInSilentMode = true;
                                 // Silent mode implies -qt.
-                                showProdsToQual = true;
+                                exitApplication = true;
                             }
                             else
                             {
                                 //-p:AED -ok -qt
-                                prods = new StringBuilder(arg.Substring(3).Trim());
+                                productName = new StringBuilder(arg.Substring(3).Trim());
                                 // Following arguments that match no option join the product text
                                 // with single spaces: "-p:Foo", "Bar", "-ok" gives "Foo Bar". A
                                 // later -p: replaces an earlier one.
                                 while (i < args.Length - 1 && !argRegEx.IsMatch(args[i + 1].Trim()))
                                 {
-                                    prods.Append(" ");
+                                    productName.Append(" ");
                                     if (++i < args.Length)
                                     {
-                                        prods.Append(args[i]);
+                                        productName.Append(args[i]);
                                     }
                                 }
                             }
@@ -157,9 +157,9 @@ namespace Agilent.IQ.IQTInvoker
                     }
                     try
                     {
-                        Product product = Product.NewInstance(prods.ToString());
+                        Product product = Product.NewInstance(productName.ToString());
 
-                        productQualification = new ProductQualificationForm(product, showOkFiles, showProdsToQual, runInSilentMode);
+                        productQualification = new ProductQualificationForm(product, showOkFiles, exitApplication, runInSilentMode);
                     }
                     catch (ProductNotFoundException productNotFoundException)
                     {
@@ -196,7 +196,7 @@ namespace Agilent.IQ.IQTInvoker
                 }
                 if (productQualification != null)
                 {
-                    productQualification.FormClosed += new FormClosedEventHandler(pQual_FormClosed);
+                    productQualification.FormClosed += new FormClosedEventHandler(productQualification_FormClosed);
 
                     if (runInSilentMode)
                     {
@@ -218,7 +218,7 @@ namespace Agilent.IQ.IQTInvoker
             }
         }
 
-        private static void pQual_FormClosed(object sender, FormClosedEventArgs e)
+        private static void productQualification_FormClosed(object sender, FormClosedEventArgs e)
         {
             // Needed because silent mode's Run() has no main form to end the loop when the form
             // closes.
@@ -246,7 +246,7 @@ namespace Agilent.IQ.IQTInvoker
             byte curMinorVersion = 0;
             byte maxMajorVersion = 0;
             byte maxMinorVersion = 0;
-            string installLocation = null;
+            string latestProductCode = null;
 
             // Returns product code for all user, current user or ASD (either 32/64 bit) and highest version if multiple product exists
             IEnumerable<string> relatedProducts = MsiMethods.GetRelatedProducts(IQT_UPGRADE_CODE);
@@ -261,17 +261,16 @@ namespace Agilent.IQ.IQTInvoker
                 {
                     maxMajorVersion = curMajorVersion;
                     maxMinorVersion = curMinorVersion;
-                    // Holds a product code. The location is read from it below.
-                    installLocation = productCode;
+                    latestProductCode = productCode;
                 }
             }
 
-            if (installLocation != null)
+            if (latestProductCode != null)
             {
-                string installedLocation = MsiMethods.GetProductProperty(installLocation, "InstallLocation");
-                if (!string.IsNullOrEmpty(installedLocation))
+                string installLocation = MsiMethods.GetProductProperty(latestProductCode, "InstallLocation");
+                if (!string.IsNullOrEmpty(installLocation))
                 {
-                    return installedLocation;
+                    return installLocation;
                 }
             }
 
@@ -374,10 +373,10 @@ namespace Agilent.IQ.IQTInvoker
             // "IsExecutionCompleted" set to "Yes".
             if (AppDomain.CurrentDomain.GetData("CallingDomain")!= null)
             {
-                AppDomain ca = AppDomain.CurrentDomain.GetData("CallingDomain") as AppDomain;
-                if (ca != null)
+                AppDomain callingDomain = AppDomain.CurrentDomain.GetData("CallingDomain") as AppDomain;
+                if (callingDomain != null)
                 {
-                    ca.SetData("IsExecutionCompleted", "Yes");
+                    callingDomain.SetData("IsExecutionCompleted", "Yes");
                 }
             }
         }
