@@ -16,9 +16,9 @@ namespace Agilent.IQ.IQTInvoker
             get { return product; }
         }
 
-        public ProductEventArgs(Product pObject)
+        public ProductEventArgs(Product product)
         {
-            product = pObject;
+            this.product = product;
         }
     }
 }

@@ -14,7 +14,7 @@ namespace Agilent.IQ.IQTInvoker
     public class ProductQualification : UserControl
     {
         private delegate void QualificationProgressChangedDelegate(object sender, IQProgressEventArgs e);
-        private delegate void QualificationCompltedDelegate(object sender, IQCompeletionEventArgs e);
+        private delegate void QualificationCompletedDelegate(object sender, IQCompeletionEventArgs e);
 
         private IContainer components = null;
         private TableLayoutPanel tableLayoutPanel1;
@@ -186,7 +186,7 @@ namespace Agilent.IQ.IQTInvoker
         {
             if (this.InvokeRequired)
             {
-                QualificationCompltedDelegate d = new QualificationCompltedDelegate(this.product_QualificationCompleted);
+                QualificationCompletedDelegate d = new QualificationCompletedDelegate(this.product_QualificationCompleted);
                 this.Invoke(d, new object[] { sender, e });
                 return;
             }

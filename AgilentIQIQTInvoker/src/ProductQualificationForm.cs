@@ -143,7 +143,7 @@ namespace Agilent.IQ.IQTInvoker
             resources.ApplyResources(this.chkSelectAll, "chkSelectAll");
             this.chkSelectAll.Name = "chkSelectAll";
             this.chkSelectAll.UseVisualStyleBackColor = true;
-            this.chkSelectAll.CheckedChanged += new System.EventHandler(this.checkBox1_CheckedChanged);
+            this.chkSelectAll.CheckedChanged += new System.EventHandler(this.chkSelectAll_CheckedChanged);
             // 
             // flowLayoutPanel1
             // 
@@ -286,7 +286,7 @@ namespace Agilent.IQ.IQTInvoker
             chkSelectAll.Checked = false;
         }
 
-        private void checkBox1_CheckedChanged(object sender, EventArgs e)
+        private void chkSelectAll_CheckedChanged(object sender, EventArgs e)
         {
             foreach (Control panel in flowLayoutPanel1.Controls)
             {
@@ -428,9 +428,9 @@ namespace Agilent.IQ.IQTInvoker
                 {
                     flowLayoutPanel1.Controls.Remove(flowLayoutPanel1.Controls[i]);
                 }
-                foreach (var contol in toRebase)
+                foreach (var control in toRebase)
                 {
-                    flowLayoutPanel1.Controls.Add(contol);
+                    flowLayoutPanel1.Controls.Add(control);
                 }
                 replacedPanel.Dispose();
             }
