@@ -40,13 +40,13 @@ namespace Agilent.IQ.IQT
         /// Path of configuration file / Path of the product directory
         /// </summary>
         string pFile;
-        string reportName;
+        string reportLocation;
         /// <summary>
         /// Path of the HTML report which will be generated. 
         /// </summary>
         public string ReportLocation
         {
-            get { return reportName; }            
+            get { return reportLocation; }            
         }
 
         private string _pdfReportName;
@@ -227,8 +227,7 @@ namespace Agilent.IQ.IQT
         {
             if (pObj != null)
             {                
-                string reportFolder =  Path.Combine(ProductHelper.AppBasePath, "IQProducts");
-                reportFolder = Path.Combine(ProductHelper.AppBasePath, "IQProducts");
+                string reportFolder = Path.Combine(ProductHelper.AppBasePath, "IQProducts");
 
                 if (pObj.type == ProductType.Old)
                 {
@@ -259,9 +258,8 @@ namespace Agilent.IQ.IQT
         {
             add
             {
-                // Assigning null first and then the handler means only one subscriber is ever
-                // kept, so a later add replaces the earlier handler instead of chaining it.
-                QualProgChanged = null;
+                // Only one subscriber is ever kept: a later add replaces the earlier handler
+                // instead of chaining it.
                 QualProgChanged = value;
             }
             remove
@@ -282,7 +280,6 @@ namespace Agilent.IQ.IQT
             {
                 // As with progress, a new subscription replaces any earlier completion handler, so
                 // only the last caller to subscribe is notified.
-                QualCompleted = null;
                 QualCompleted = value;
             }
             remove
@@ -319,7 +316,7 @@ namespace Agilent.IQ.IQT
             string datetime = DateTime.UtcNow.ToString("yyyy.MM.dd.HH.mm.ss");
             // The working report goes into the application base path and is stamped to the second
             // in UTC. Two runs of the same product in the same second therefore share one path.
-            reportName = Path.Combine(ProductHelper.AppBasePath, pName + "_" + datetime + ".html");
+            reportLocation = Path.Combine(ProductHelper.AppBasePath, pName + "_" + datetime + ".html");
             
             // A new invoker is made for each run. The previous invoker's handlers are detached,
             // so a late event of an earlier run does not reach this one.
@@ -328,7 +325,6 @@ namespace Agilent.IQ.IQT
                 qualObject.ProgressChangedEvent -= new ProgressChangedEventHandler(qualObject_ProgressChangedEvent);
                 qualObject.IQTQualificationCompletedEvent -= new EventHandler<IQTQualificationCompletedEventArgs>(qualObject_IQTQualificationCompleted);
             }
-            qualObject = null;
             qualObject = new IQTCoreInvoker(this, showOkFiles);
             qualObject.ProgressChangedEvent += new ProgressChangedEventHandler(qualObject_ProgressChangedEvent);           
             qualObject.IQTQualificationCompletedEvent += new EventHandler<IQTQualificationCompletedEventArgs>(qualObject_IQTQualificationCompleted);
@@ -349,16 +345,13 @@ namespace Agilent.IQ.IQT
 
         void qualObject_ProgressChangedEvent(System.ComponentModel.ProgressChangedEventArgs e)
         {
-            IQTInvokerProgressChangedEventArgs argsIqtIo = e as IQTInvokerProgressChangedEventArgs;
+            IQTInvokerProgressChangedEventArgs invokerArgs = e as IQTInvokerProgressChangedEventArgs;
             // The check tests e, not the cast result. A progress argument of a different type
-            // makes argsIqtIo null, and the next line then throws.
+            // makes invokerArgs null, and the next line then throws.
             if (e != null && this.QualProgChanged != null)
             {
-                IQProgressEventArgs prgEventArgs = new IQProgressEventArgs(argsIqtIo.ProgressPercentage, argsIqtIo.QualificationStatus);
-                if (QualProgChanged != null)
-                {
-                    QualProgChanged(this, prgEventArgs);
-                }
+                IQProgressEventArgs prgEventArgs = new IQProgressEventArgs(invokerArgs.ProgressPercentage, invokerArgs.QualificationStatus);
+                QualProgChanged(this, prgEventArgs);
             }
         }
 
@@ -383,34 +376,34 @@ namespace Agilent.IQ.IQT
                 // The UTC timestamp is taken again at completion, so this name usually differs
                 // from the one used when the run started. For example, a run ending at 09:05:03
                 // UTC on 3 March 2024 produces IQReport_2024.03.03.09.05.03.html.
-                string destFile = Path.Combine(reportFolder, "IQReport" + "_" + DateTime.UtcNow.ToString("yyyy.MM.dd.HH.mm.ss") + ".html");
+                string destFile = Path.Combine(reportFolder, "IQReport_" + DateTime.UtcNow.ToString("yyyy.MM.dd.HH.mm.ss") + ".html");
 
                 // Check if report file exist in folder
-                if (File.Exists(reportName))
+                if (File.Exists(reportLocation))
                 {                
 
 
                     // Move the report to the new location with datetime stamp 
-                    FileInfo finfo = new FileInfo(reportName);
+                    FileInfo finfo = new FileInfo(reportLocation);
                     // An empty report is deleted instead of moved.
                     if (finfo.Length == 0)
                     {
                         // User possibly aborted qualification before report file was created which causes report file size to be zero.  Let us delete it and continue
-                        File.Delete(reportName);
+                        File.Delete(reportLocation);
                     }
                     else
                     {
-                        File.Move(reportName, destFile);
+                        File.Move(reportLocation, destFile);
                     }
                 }
-                // Set the report name to folder name, or to null when no report was moved there
-                reportName = File.Exists(destFile) ? destFile : null;
+                // The report location becomes the moved report, or null when no report was moved there
+                reportLocation = File.Exists(destFile) ? destFile : null;
                 
 
                 // The PDF sits beside the moved HTML file, with the same name and a .pdf
                 // extension. Without an HTML report there is no PDF.
                 PdfReportName = null;
-                if (reportName != null)
+                if (reportLocation != null)
                 {
                     PdfReportName = Path.ChangeExtension(destFile, ".pdf");
 
@@ -436,8 +429,8 @@ namespace Agilent.IQ.IQT
                     exceptionMessage = e.Error.Message;
                 }
 
-                IQCompeletionEventArgs prgEventArgs = new IQCompeletionEventArgs(status, exceptionMessage);
-                QualCompleted(this, prgEventArgs);
+                IQCompeletionEventArgs completionEventArgs = new IQCompeletionEventArgs(status, exceptionMessage);
+                QualCompleted(this, completionEventArgs);
             }
         }
 
@@ -448,10 +441,7 @@ namespace Agilent.IQ.IQT
         {
             try
             {
-                // PdfReportName is already a full path, so Path.Combine returns it unchanged and
-                // ReportFolder has no effect here.
-                string outputFile = Path.Combine(this.ReportFolder, this.PdfReportName);
-                string args = string.Format("--disable-external-links --disable-internal-links \"{0}\" \"{1}\"", this.ReportLocation, outputFile);
+                string args = string.Format("--disable-external-links --disable-internal-links \"{0}\" \"{1}\"", this.ReportLocation, this.PdfReportName);
 
                 ProcessStartInfo info = new ProcessStartInfo("wkhtmltopdf", args);
 
@@ -467,7 +457,7 @@ namespace Agilent.IQ.IQT
                     p.BeginErrorReadLine();
                     // The wait is 15000 ms. If it times out, the PDF name is cleared and the
                     // converter process is killed.
-                    if (false == p.WaitForExit(15000)) // aprox 15seconds
+                    if (!p.WaitForExit(15000))
                     {
                         this.PdfReportName = null;
                         p.Kill();
