@@ -233,12 +233,12 @@ namespace Agilent.IQ.IQTHelper
                 byte[] buffer = new byte[256];
                 long index = 0;
                 int bytesRead = 0;
-               while ((bytesRead = inputStream.Read(buffer, 0, 256)) != 0)
+               while ((bytesRead = inputStream.Read(buffer, 0, buffer.Length)) != 0)
                {
                   for (index = 0; index < bytesRead; index ++)
                   {
                      //if we are asked to do so remove any carriage return line feeds from the calculation
-                     if ((false == ignoreCarriageReturn) || 0x0d != buffer[index])
+                     if (!ignoreCarriageReturn || 0x0d != buffer[index])
                      {
                         crcValue = CalcCRC(crcValue, buffer[index]);
                      }
@@ -263,7 +263,7 @@ namespace Agilent.IQ.IQTHelper
         }
 
         [SuppressMessage("Microsoft.Design", "CA1031:DoNotCatchGeneralExceptionTypes")]
-        private static UInt32 CalcCRC(UInt32 CRC, byte data)
+        private static UInt32 CalcCRC(UInt32 crc, byte data)
         {
             // Applies the reflected CRC-16 polynomial 0xA001 bit by bit, least significant bit
             // first. Only the low 16 bits of the incoming value are used, so the result always
@@ -271,16 +271,16 @@ namespace Agilent.IQ.IQTHelper
             try
             {
                 var byteData = data;
-                var shortCRC = (ushort)CRC;
+                var shortCRC = (ushort)crc;
                 for (byte bitCount = 8; bitCount != 0; bitCount --)
                 {
                     UInt32 polynomial = 0;
-                    byte Working_Value = byteData;
+                    byte workingValue = byteData;
                     // The low bit of the data XOR the low bit of the CRC decides whether the
                     // polynomial is applied after the shift.
-                    Working_Value ^= System.Convert.ToByte(shortCRC & 0xff);
-                    Working_Value &= 0x01;
-                    if (Working_Value != 0)
+                    workingValue ^= System.Convert.ToByte(shortCRC & 0xff);
+                    workingValue &= 0x01;
+                    if (workingValue != 0)
                     {
                         polynomial = 0xA001;
                     }
@@ -290,9 +290,7 @@ namespace Agilent.IQ.IQTHelper
                     byteData = (byte)(byteData >> 1);
                 }
 
-                CRC = shortCRC;
-
-                return CRC;
+                return shortCRC;
             }
             catch (Exception exp)
             {

@@ -19,20 +19,20 @@ namespace Agilent.IQ.IQTHelper
       /// Retrieves an enumeration of products that are installed based on the specified upgrade code.
       /// </summary>
       /// <param name="upgradeCode">The upgrade code.</param>
-      /// <returns>The enumerated collaction of products.</returns>
+      /// <returns>The enumerated collection of products.</returns>
       public static IEnumerable<string> GetRelatedProducts(string upgradeCode)
       {
          var productStringBuilder = new StringBuilder(MAX_GUID_LENGTH);
          
          var productList = new List<string>();
 
-         uint productPath = 0;
+         uint productIndex = 0;
          int result;
          do
          {
             // The same buffer is reused for every index. The index is incremented after each call,
             // so enumeration runs 0, 1, 2 and so on until a call fails.
-            result = NativeMethods.MsiEnumRelatedProducts(upgradeCode, 0, productPath++, productStringBuilder);
+            result = NativeMethods.MsiEnumRelatedProducts(upgradeCode, 0, productIndex++, productStringBuilder);
 
             if (NativeMethods.ERROR_SUCCESS == result)
             {

@@ -44,8 +44,7 @@ namespace Agilent.IQ.IQTHelper
 
 			if (selectedNode != null)
 			{
-				string value = selectedNode.InnerText;
-				return value;
+				return selectedNode.InnerText;
 			}
 
 			return null;
