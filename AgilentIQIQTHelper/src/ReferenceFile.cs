@@ -9,10 +9,10 @@ namespace Agilent.IQ.IQTHelper
 		/// Fields are set only by the constructors and exposed read-only, so an instance never
 		/// changes after creation.
 		/// </summary>
-		private string refFileName;
+		private string fileName;
 		private ReferenceFileType fileType;
-		private string patchDesc;
-		private string patchId;
+		private string description;
+		private string id;
 
 		/// <summary>
 		/// Initializes an instance of <see cref="ReferenceFile"/> with a specified name, type, id, and description.
@@ -23,8 +23,8 @@ namespace Agilent.IQ.IQTHelper
 		/// <param name="desc">The description.</param>
 		public ReferenceFile(string fileName, ReferenceFileType fileType, string id, string desc) : this(fileName, fileType)
 		{
-			this.patchId = id;
-			this.patchDesc = desc;
+			this.id = id;
+			this.description = desc;
 		}
 
 		/// <summary>
@@ -37,7 +37,7 @@ namespace Agilent.IQ.IQTHelper
 
 		private ReferenceFile(string fileName, ReferenceFileType fileType)
 		{
-			this.refFileName = fileName;
+			this.fileName = fileName;
 			this.fileType = fileType;
 		}
 
@@ -57,7 +57,7 @@ namespace Agilent.IQ.IQTHelper
 		{
 			get
 			{
-				return this.refFileName;
+				return this.fileName;
 			}
 		}
 
@@ -81,7 +81,7 @@ namespace Agilent.IQ.IQTHelper
 		{
 			get
 			{
-				return this.patchId;
+				return this.id;
 			}
 		}
 
@@ -93,7 +93,7 @@ namespace Agilent.IQ.IQTHelper
 		{
 			get
 			{
-				return this.patchDesc;
+				return this.description;
 			}
 		}
 	}
