@@ -13,7 +13,7 @@ namespace Agilent.IQ.IQTHelper
       /// <summary>
       /// A braced GUID is 38 characters long; the extra slot is for the terminator.
       /// </summary>
-      private const int MAX_GUID_LENGTH = 38 + 1; // 39 character plus termination character
+      private const int MAX_GUID_LENGTH = 38 + 1; // 38 characters plus termination character
 
       /// <summary>
       /// Retrieves an enumeration of products that are installed based on the specified upgrade code.
